@@ -106,6 +106,14 @@ static void set_text(struct proxy *p, char **field, const char *value, const cha
     say(p, "%s %s", call, value ? value : "");
 }
 
+static void set_ports(struct proxy *p, int *field, int *max_field, int port, int max_ports, const char *call) {
+    pthread_mutex_lock(&p->lock);
+    *field = port;
+    *max_field = max_ports;
+    pthread_mutex_unlock(&p->lock);
+    say(p, "%s %d %d", call, port, max_ports);
+}
+
 static void add_text(struct proxy *p, struct list *list, const char *value, const char *call) {
     pthread_mutex_lock(&p->lock);
     list_add(list, value);
@@ -286,19 +294,11 @@ void sdp_proxy_set_pac_listen_host(struct proxy *p, const char *host) {
 }
 
 void sdp_proxy_set_listen_port_range(struct proxy *p, uint16_t port, int8_t max_ports) {
-    pthread_mutex_lock(&p->lock);
-    p->listen_port = port;
-    p->max_ports = max_ports;
-    pthread_mutex_unlock(&p->lock);
-    say(p, "%s %d %d", __func__, port, max_ports);
+    set_ports(p, &p->listen_port, &p->max_ports, port, max_ports, __func__);
 }
 
 void sdp_proxy_set_pac_listen_port_range(struct proxy *p, uint16_t port, int8_t max_ports) {
-    pthread_mutex_lock(&p->lock);
-    p->pac_port = port;
-    p->max_pac_ports = max_ports;
-    pthread_mutex_unlock(&p->lock);
-    say(p, "%s %d %d", __func__, port, max_ports);
+    set_ports(p, &p->pac_port, &p->max_pac_ports, port, max_ports, __func__);
 }
 
 void sdp_proxy_set_logcallback(struct proxy *p, log_callback on_log, int level) {
