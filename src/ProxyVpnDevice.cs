@@ -57,6 +57,7 @@ namespace Shared.Proxy {
         private string _enforcePacScript = string.Empty;
         private bool _proxyRunning;
         private bool _keepConnecting = true;
+        private int _connectingSites;
         private const string _debugName = "VPN Proxy Device";
 
         // Reason cannot inherit doc from interface - CS1591
@@ -266,8 +267,11 @@ namespace Shared.Proxy {
             }
 
             // Restart returns early while this flag is set, and VpnProxySiteClose skips
-            // reconnecting.
+            // reconnecting. A deploy waits until a running restart or deploy has finished.
             lock(_redeployLock) {
+                while(_redeploying) {
+                    Monitor.Wait(_redeployLock);
+                }
                 _redeploying = true;
             }
             try {
@@ -283,6 +287,7 @@ namespace Shared.Proxy {
                 // are not blocked for good.
                 lock(_redeployLock) {
                     _redeploying = false;
+                    Monitor.PulseAll(_redeployLock);
                 }
             }
         }
@@ -301,10 +306,16 @@ namespace Shared.Proxy {
 
             lock(_vpnDeployment.Sites) {
                 // _vpnProxySites is keyed by site name, so contract.SiteId must be the site's
-                // name. SendToServer also requires a current deployment.
-                VpnProxySite site = _vpnProxySites[contract.SiteId];
-                Log.Debug($"SendToServer / {site.Name} : {msg}");
-                result = site.SendTo(Serializer.ToJson(contract.Message));
+                // name; a site that is not registered gets the error event. SendToServer also
+                // requires a current deployment.
+                VpnProxySite? site;
+                lock(_vpnProxySites) {
+                    _vpnProxySites.TryGetValue(contract.SiteId, out site);
+                }
+                if(site != null) {
+                    Log.Debug($"SendToServer / {site.Name} : {msg}");
+                    result = site.SendTo(Serializer.ToJson(contract.Message));
+                }
             }
 
             if(!result) {
@@ -346,6 +357,7 @@ namespace Shared.Proxy {
                 } finally {
                     lock(_redeployLock) {
                         _redeploying = false;
+                        Monitor.PulseAll(_redeployLock);
                     }
                 }
             });
@@ -496,13 +508,20 @@ namespace Shared.Proxy {
 
             bool empty = true;
             // There is no timeout here. Redeploy blocks until at least one ConnectSite thread
-            // registers a site, so DNS and PAC setup never run before a tunnel exists.
+            // registers a site or no site is still connecting (no sites, certificate errors,
+            // logout), so DNS and PAC setup never run before a tunnel exists while one may come.
             do {
                 lock(_vpnProxySites) {
                     empty = _vpnProxySites.Count == 0;
                 }
                 Thread.Sleep(500);
-            } while(empty);
+            } while(empty && _connectingSites > 0);
+
+            // A logout while waiting ends the deploy here.
+            if(_vpnDeployment == null) {
+                _proxyPacUpdateDisabled = false;
+                return;
+            }
 
             bool hasSpecialDns = false;
             List<string> dnsServers = new();
@@ -629,8 +648,12 @@ namespace Shared.Proxy {
             }
 
             // ConnectSite retries in a loop, so it runs on a background thread that does not keep
-            // the process alive.
-            new Thread(() => ConnectSite(site)) {
+            // the process alive. Redeploy waits while any site is still connecting.
+            Interlocked.Increment(ref _connectingSites);
+            new Thread(() => {
+                ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
+            }) {
                 IsBackground = true
             }.Start();
 

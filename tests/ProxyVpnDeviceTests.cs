@@ -267,11 +267,13 @@ namespace Shared.Tests {
             Assert.Contains("\"claimsToken\":\"*\"", sent);
             Assert.DoesNotContain("secret-token", sent);
             Assert.Empty(errors);
+            device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "lab", Message = JsonNode.Parse("""{"seq":2}""") });
+            Assert.Equal(new[] { "lab" }, errors);
 
             _gateway.Dispose();
             WaitFor(() => statuses["hq"] == "disconnected ConnectionFailed", "the site to go down");
             device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "hq", Message = JsonNode.Parse("""{"seq":2}""") });
-            Assert.Equal(new[] { "hq" }, errors);
+            Assert.Equal(new[] { "lab", "hq" }, errors);
             device.Logout();
         }
 
@@ -303,6 +305,12 @@ namespace Shared.Tests {
             WaitFor(() => !device.IsRedeploying && Logged.Contains("sdp_proxy_add_gateway 4"), "the sites to register again");
             Assert.Equal(1, CountLogged("sdp_proxy_reset"));
             Assert.Equal(("connected None", "connected None", "connected None"), (statuses["hq"], statuses["lab"], statuses["legacy"]));
+
+            // A deploy waits until a running restart has finished
+            device.Restart();
+            Deploy(device, Site("hq"));
+            Assert.Equal(3, CountLogged("Deploying 2 sites"));
+            Assert.False(device.IsRedeploying);
             device.Logout();
         }
 
@@ -324,6 +332,13 @@ namespace Shared.Tests {
             device.Logout();
             OsProxyConfig left = _os.Written.Last();
             Assert.Equal(("http://localhost:1/policy.pac", true), (left.AutoConfigUrl, left.IsAutoConfigUrlEnabled));
+
+            // A logout while the deploy waits for an unreachable gateway ends the deploy
+            Task deploying = Task.Run(() => Deploy(device, Site("down", port: FreePort())));
+            WaitFor(() => Logged.Contains("Site 'down': connection to"), "the first try");
+            device.Logout();
+            WaitFor(() => deploying.IsCompleted, "Deploy to return");
+            Assert.Null(deploying.Exception);
         }
 
         [Fact]
@@ -331,12 +346,14 @@ namespace Shared.Tests {
             ProxyVpnDevice device = new(_os);
             StatusWatch statuses = new(device);
             string json = $$"""{"sites":[{{Site("hq")}}]}""";
-            // Deploy waits until a site registers, which these never do
-            Task.Run(() => device.Deploy(json, "bad", _gateway.Ca));
-            WaitFor(() => statuses["hq"] == "disconnected BadClientCertificate", "the bad client certificate");
+            // Deploy returns once no site is still connecting
+            Task deploying = Task.Run(() => device.Deploy(json, "bad", _gateway.Ca));
+            WaitFor(() => deploying.IsCompleted, "Deploy to return");
+            Assert.Equal("disconnected BadClientCertificate", statuses["hq"]);
+            Assert.False(device.IsRedeploying);
             // A deployment that parses equal to the current one is not redeployed
-            Task.Run(() => device.Deploy(json.Replace("]}", "],\"dnsServers\":[]}"), _gateway.P12, "bad"));
-            WaitFor(() => statuses["hq"] == "disconnected BadCACertificate", "the bad CA certificate");
+            device.Deploy(json.Replace("]}", "],\"dnsServers\":[]}"), _gateway.P12, "bad");
+            Assert.Equal("disconnected BadCACertificate", statuses["hq"]);
 
             Deploy(device, Site("hq") + "," + Site("ip", "127.0.0.1") + "," + Site("down", port: FreePort()));
             WaitFor(() => statuses["ip"] == "disconnected ServerNameError", "the server name error");
