@@ -95,8 +95,7 @@ namespace Shared.Proxy {
         /// </summary>
         protected static void VpnProxySiteHandlerControlPacket(long id, nint buf, int len, nint param) {
             // Recover managed object
-            var param2 = GCHandle.FromIntPtr(param);
-            var site = (VpnProxySite)param2.Target!;
+            var site = (VpnProxySite)GCHandle.FromIntPtr(param).Target!;
 
             Log.Debug($"Vpn Control Packet Received on site: '{site.Name}' ControlPacketLen: {len}");
             byte[] array = new byte[len];
@@ -111,8 +110,7 @@ namespace Shared.Proxy {
             // A zero param carries no device to recover, so the close is ignored.
             if(param != nint.Zero) {
                 // Recover managed object
-                var param2 = GCHandle.FromIntPtr(param);
-                var vpnctx = (ProxyVpnDevice)param2.Target!;
+                var vpnctx = (ProxyVpnDevice)GCHandle.FromIntPtr(param).Target!;
                 var site = vpnctx.GetProxySiteByVpnId(id);
                 // Redeploy resets the native proxy, which can close gateways. While the redeploy
                 // flag is set, the close callback must not start reconnects on site objects that
