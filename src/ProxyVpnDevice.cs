@@ -590,10 +590,10 @@ namespace Shared.Proxy {
                 }
             }
 
-            string defaultDnsSever = string.Join(",", dnsServers);
+            string defaultDnsServer = string.Join(",", dnsServers);
             string specialDnsServer = string.Join(",", specialDns);
             if(hasSpecialDns) {
-                SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, defaultDnsSever, specialDnsServer);
+                SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, defaultDnsServer, specialDnsServer);
             }
 
             _proxyPacUpdateDisabled = false;
