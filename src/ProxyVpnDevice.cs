@@ -227,9 +227,7 @@ namespace Shared.Proxy {
                 lock(_sites) {
                     Dictionary<string, SiteStatus> siteStatuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode);
                     foreach(KeyValuePair<string, SiteStatus> pair in siteStatuses) {
-                        var siteName = pair.Key;
-                        var siteStatus = pair.Value;
-                        _sites.Statuses[siteName] = siteStatus;
+                        _sites.Statuses[pair.Key] = pair.Value;
                     }
                     // The event fires while the _sites lock is held, so handlers see a consistent
                     // Statuses map. A slow handler delays every other status update.
